@@ -1,0 +1,21 @@
+using Android.Runtime;
+
+namespace RenraLio.Droid
+{
+    public partial class Resource
+    {
+
+        public partial class Style
+        {
+            
+            static Style()
+            {
+                global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+            }
+            
+            private Style()
+            {
+            }
+        }
+    }
+}
