@@ -63,7 +63,7 @@ namespace RenraLio
                     else
                         rDb = ConnectionClass.sDb;
 
-                    var client = new Uri(@"https://ws.schoolportal.example/AndroidService.asmx");
+                    var client = new Uri(ConnectionClass.strWSURL);
 
                     var httpClient = new HttpClient();
 

@@ -14,6 +14,17 @@ namespace RenraLio
         private INotificationManager notificationManager;
         private int notificationNumber = 0;
 
+        public MainPage(int shallNavigate)
+        {
+            InitializeComponent();
+
+            notificationManager = DependencyService.Get<INotificationManager>();
+            notificationManager.NotificationReceived += OnNotificationReceived;
+
+            Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
+            Connectivity_ConnectivityChanged(this, new ConnectivityChangedEventArgs(Connectivity.NetworkAccess, null));
+        }
+
         void Connectivity_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
             if (e.NetworkAccess != NetworkAccess.Internet)

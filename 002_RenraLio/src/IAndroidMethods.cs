@@ -1,0 +1,7 @@
+namespace RenraLio
+{
+    public interface IAndroidMethods
+    {
+        void CloseApp();
+    }
+}
