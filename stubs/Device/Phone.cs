@@ -169,7 +169,7 @@ namespace RenraLio.Phone
         }
 
         List<string> Links() => shownHtml == null ? new List<string>() : Regex.Matches(shownHtml, "href\\s*=\\s*[\"']([^\"']*)[\"']")
-            .Select(m => Uri.TryCreate(new Uri(shownUrl), m.Groups[1].Value, out var uri) ? uri.ToString() : m.Groups[1].Value).ToList();
+            .Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).Select(href => Uri.TryCreate(new Uri(shownUrl), href, out var uri) ? uri.OriginalString : href).ToList();
 
         void Command(string line)
         {
