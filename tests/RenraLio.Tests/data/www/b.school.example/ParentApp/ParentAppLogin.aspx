@@ -1,0 +1,1 @@
+<html>B School login</html>
