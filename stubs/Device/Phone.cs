@@ -99,15 +99,18 @@ namespace RenraLio.Phone
         }
 
         // What a renderer does for the page shown: enables it, and loads a WebView that it shows for the first time.
+        // A WebView no longer shown loads nothing.
         bool Render()
         {
             Page.IsPlatformEnabled = true;
             var webView = Visible(Page).OfType<WebView>().FirstOrDefault();
-            if (webView == null || webView == shown)
+            if (webView == shown)
                 return false;
             shown = webView;
             shownUrl = shownHtml = null;
             history.Clear();
+            if (webView == null)
+                return false;
             webView.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == WebView.SourceProperty.PropertyName && !fromRenderer)
