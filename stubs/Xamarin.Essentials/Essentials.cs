@@ -47,15 +47,17 @@ namespace Xamarin.Essentials
     // Kept as "key<TAB>value" lines in the phone's data folder, so the next start sees them.
     public static class Preferences
     {
-        static string FilePath => Path.Combine(AppDataDirectory(), "preferences.txt");
-
-        static string AppDataDirectory() => Directory.CreateDirectory(FileSystem.AppDataDirectory).FullName;
+        static string FilePath => Path.Combine(FileSystem.AppDataDirectory, "preferences.txt");
 
         static Dictionary<string, string> Load() => File.Exists(FilePath)
             ? File.ReadAllLines(FilePath).Select(l => l.Split(new[] { '\t' }, 2)).ToDictionary(p => p[0], p => p[1])
             : new Dictionary<string, string>();
 
-        static void Save(Dictionary<string, string> values) => File.WriteAllLines(FilePath, values.Select(p => p.Key + "\t" + p.Value));
+        static void Save(Dictionary<string, string> values)
+        {
+            Directory.CreateDirectory(FileSystem.AppDataDirectory);
+            File.WriteAllLines(FilePath, values.Select(p => p.Key + "\t" + p.Value));
+        }
 
         public static string Get(string key, string defaultValue) => Load().TryGetValue(key, out var value) ? value : defaultValue;
 
