@@ -79,7 +79,7 @@ namespace RenraLio
                             "<intVersion>" + intVersion + "</intVersion>" +
                             "</getStudentData></soap12:Body></soap12:Envelope>";
 
-                    var responseGet = httpClient.PostAsync(client, new StringContent(str, Encoding.UTF8, "text/xml")).Result;
+                    var responseGet = await httpClient.PostAsync(client, new StringContent(str, Encoding.UTF8, "text/xml"));
 
                     var resultGet = await responseGet.Content.ReadAsStringAsync();
                     if (responseGet.IsSuccessStatusCode)

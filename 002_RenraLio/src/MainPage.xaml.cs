@@ -57,9 +57,9 @@ namespace RenraLio
             {
                 if (wvWebSite.CanGoBack)
                 {
-                    var loc = (UrlWebViewSource)wvWebSite.Source;
+                    var loc = wvWebSite.Source as UrlWebViewSource;
 
-                    if (loc.Url.ToLower().EndsWith("parentapp") || loc.Url.ToLower().EndsWith("parentapp/login") || loc.Url.ToLower().EndsWith("parentapp/home") || loc.Url.ToLower().Contains("parentapp/home.aspx") || loc.Url.ToLower().Contains("parentapplogin.aspx"))
+                    if (loc == null || loc.Url.ToLower().EndsWith("parentapp") || loc.Url.ToLower().EndsWith("parentapp/login") || loc.Url.ToLower().EndsWith("parentapp/home") || loc.Url.ToLower().Contains("parentapp/home.aspx") || loc.Url.ToLower().Contains("parentapplogin.aspx"))
                     {
                         Device.BeginInvokeOnMainThread(async () =>
                         {

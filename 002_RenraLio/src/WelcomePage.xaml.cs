@@ -86,7 +86,7 @@ namespace RenraLio
                 else
                 {
                     ClassSQL bn = new ClassSQL();
-                    string stringResult = bn.GetJson("SELECT DBName,URLName,SchoolName,WebURL,UserType FROM viewGetDataBaseName WHERE MobileNo='" + txtMobileNo.Text + "'").Result;
+                    string stringResult = await Task.Run(() => bn.GetJson("SELECT DBName,URLName,SchoolName,WebURL,UserType FROM viewGetDataBaseName WHERE MobileNo='" + txtMobileNo.Text + "'"));
                     if (stringResult == "-1")
                     {
                         loading.IsVisible = false;
@@ -128,7 +128,7 @@ namespace RenraLio
                                     sch[j] = table[j]["SchoolName"].ToString();
                                 }
                                 var choice = await DisplayActionSheet("Select Your School?", "Cancel",null, sch);
-                                if(choice == "Cancel")
+                                if(choice == "Cancel" || choice == null)
                                 {
                                     loading.IsVisible = false;
                                     return;

@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
@@ -50,7 +54,7 @@ namespace RenraLio.Tests
         }
 
         [Fact]
-        public void Register_EachFailedLookupHasItsAlert_AndNothingIsSaved()
+        public async Task Register_EachFailedLookupHasItsAlert_AndNothingIsSaved()
         {
             Assert.Contains("Mobile No is not registered", Register("9999999999"));
             Do("OK");
@@ -71,6 +75,21 @@ namespace RenraLio.Tests
             Web.LatestVersion = 15;
             ConnectionClass.strWSURL = "https://google.com/";
             Assert.Contains("Unknown Error Occured", Do("tap Next"));
+            Do("OK");
+            // While the service is answering, the main thread runs what is posted to it.
+            var service = new TcpListener(IPAddress.Loopback, 0);
+            service.Start();
+            ConnectionClass.strWSURL = "http://127.0.0.1:" + ((IPEndPoint)service.LocalEndpoint).Port + "/";
+            var free = Task.Run(() =>
+            {
+                using var call = service.AcceptTcpClient();
+                var ran = new ManualResetEventSlim();
+                Device.BeginInvokeOnMainThread(ran.Set);
+                return ran.Wait(5000);
+            });
+            Assert.Contains("Unknown Error Occured", Do("tap Next"));
+            service.Stop();
+            Assert.True(await free);
             Assert.False(Preferences.ContainsKey("strMobileNo"));
         }
 
@@ -166,6 +185,9 @@ namespace RenraLio.Tests
             Do("link 1");
             Assert.Contains(LoginA, Do("back"));
             Do("link 2");
+            Assert.Contains("Do you really want to exit?", Do("back"));
+            Do("No");
+            Do("network off");
             Assert.Contains("Do you really want to exit?", Do("back"));
         }
 
