@@ -137,7 +137,7 @@ namespace RenraLio
                     || e.Url.ToLower().Contains("pafeereceipt.aspx")
                     || e.Url.ToLower().Contains("pafeerequisitionslip.aspx"))
                 {
-                    pDwonLoadReport(e.Url);
+                    pDownloadReport(e.Url);
                     e.Cancel = true;
                 }
                 else if (e.Url.StartsWith("tel:"))
@@ -246,7 +246,7 @@ namespace RenraLio
             }
         }
 
-        private async void pDwonLoadReport(string url)
+        private async void pDownloadReport(string url)
         {
             string localFilename = "";
 
