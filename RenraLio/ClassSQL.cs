@@ -63,7 +63,7 @@ namespace RenraLio
                     else
                         rDb = ConnectionClass.sDb;
 
-                    var client = new Uri(ConnectionClass.strWSURL);
+                    var serviceUri = new Uri(ConnectionClass.strWSURL);
 
                     var httpClient = new HttpClient();
 
@@ -79,7 +79,7 @@ namespace RenraLio
                             "<intVersion>" + intVersion + "</intVersion>" +
                             "</getStudentData></soap12:Body></soap12:Envelope>";
 
-                    var responseGet = await httpClient.PostAsync(client, new StringContent(str, Encoding.UTF8, "text/xml"));
+                    var responseGet = await httpClient.PostAsync(serviceUri, new StringContent(str, Encoding.UTF8, "text/xml"));
 
                     var resultGet = await responseGet.Content.ReadAsStringAsync();
                     if (responseGet.IsSuccessStatusCode)
