@@ -49,7 +49,7 @@ namespace RenraLio
                     bool answer = await DisplayAlert("Exit page?", "Do you really want to exit?", "Yes", "No");
                     if (answer)
                     {
-                        if (Device.RuntimePlatform == "Android")
+                        if (Device.RuntimePlatform == Device.Android)
                         {
                             DependencyService.Get<IAndroidMethods>().CloseApp();
                         }
@@ -135,8 +135,7 @@ namespace RenraLio
                                 }
                                 else
                                 {
-                                    var v = Array.IndexOf(sch, choice);
-                                    i = v;
+                                    i = Array.IndexOf(sch, choice);
                                 }
                             }
                             JToken jsonResult = table[i];
